@@ -475,7 +475,7 @@ namespace lanveNix
             {
                 Program.logIt("unzip file ++ " + zipfile );
                 
-                string sevenZip = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "7z.exe");
+                string sevenZip = Path.Combine(Program.exePath, "7z.exe");
 
                 if (File.Exists(sevenZip))
                 {

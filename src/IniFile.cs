@@ -32,7 +32,7 @@ namespace lanveNix
             catch (Exception ex)
             {
                 string errorstr = @"Write ini error: " + ex.Message;
-                LogHandle.logIt(errorstr);
+                Program.logIt(errorstr);
             }
 
         }
