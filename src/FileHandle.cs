@@ -232,7 +232,7 @@ namespace lanveNix
             Program.logIt("scanFiles ++ ");
             try
             {             
-                rootDir = origianDir;
+                rootDir = new DirectoryInfo(origianDir).FullName;
 
                 
                 listFiles(origianDir);
@@ -273,9 +273,9 @@ namespace lanveNix
                         JObject jsonObject = new JObject();
                         long file_size = file.Length;
                         if (originalDirectory.Contains("fdbackup"))
-                            jsonObject.Add(new JProperty("file", file.FullName.Replace(Path.Combine(rootDir, "fdbackup") + @"\", Environment.GetEnvironmentVariable("APSTHOME"))));
+                            jsonObject.Add(new JProperty("file", file.FullName.Replace(Path.Combine(rootDir, "fdbackup") + Path.DirectorySeparatorChar, Environment.GetEnvironmentVariable("APSTHOME"))));
                         else
-                            jsonObject.Add(new JProperty("file", file.FullName.Replace(rootDir + @"\", Environment.GetEnvironmentVariable("APSTHOME"))));
+                            jsonObject.Add(new JProperty("file", file.FullName.Replace(rootDir + Path.DirectorySeparatorChar, Environment.GetEnvironmentVariable("APSTHOME"))));
 
                         jsonObject.Add(new JProperty("size", file_size));
 

@@ -10,7 +10,7 @@ namespace lanveNix
     class Program
     {
         public static string exePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-        private static string rootPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fentelix\\Envcheck");
+        private static string rootPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Fentelix", "Envcheck");
         private static string scanPath = "C:\\ProgramData\\Fentelix\\FDDownloadTools\\DeployTemp\\APST";
         private static bool bFirstInstall = false;
         public static void logIt(string s)
