@@ -232,7 +232,7 @@ namespace lanveNix
             Program.logIt("scanFiles ++ ");
             try
             {             
-                rootDir = new DirectoryInfo(origianDir).FullName;
+                rootDir = origianDir;
 
                 
                 listFiles(origianDir);
