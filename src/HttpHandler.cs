@@ -24,7 +24,7 @@ namespace lanveNix
             //verify SSL
             if (url.ToLower().StartsWith("https"))
             {
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
             }
 
 
@@ -102,7 +102,7 @@ namespace lanveNix
        
                 if (mUrl.ToLower().StartsWith("https"))
                 {
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
                 }
               
                 HttpWebRequest request = WebRequest.Create(mUrl) as HttpWebRequest;
