@@ -80,7 +80,7 @@ namespace lanveNix
             {
                 //create download directory
                 string dir = Path.GetDirectoryName(local_FileName);
-                if (!Directory.Exists(dir))
+                if (!String.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
 
                 //check the file to see if already exist, if yes also need check MD5
@@ -159,6 +159,7 @@ namespace lanveNix
                 bool bmoveok = true;
                 try
                 {
+                    File.Delete(local_FileName);
                     File.Move(tmpFile, local_FileName);
                 }
                 catch (Exception ex1)

@@ -296,6 +296,10 @@ namespace lanveNix.Tests
         public void InitialGolden_DeploysServedZipsAndUploadsVersionGolden()
         {
             startServer();
+            // a download left by an earlier run that no longer checks is fetched again
+            string stale = Path.Combine(envcheck, "DownloadTemp", "phonedll", "apple.zip");
+            Directory.CreateDirectory(Path.GetDirectoryName(stale));
+            File.WriteAllText(stale, "old");
             Assert.Equal(0, run("initialGolden"));
             assertFrameworkGolden(Path.Combine(bucket, "1.0.0.1.json"));
             Assert.False(Directory.Exists(Path.Combine(envcheck, "DeployTemp")));
