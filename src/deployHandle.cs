@@ -55,7 +55,7 @@ namespace lanveNix
                                         if (size == size_downloaded)
                                         {
                                             //create deploy temp directory like deploytemp/components/{readable}/
-                                            string readableId = ((JValue)file["readableid"]).ToString();
+                                            string readableId = (string)file["readableid"] ?? string.Empty;
                                             string deployTempComponentDir = Path.Combine(deployTempDir, featureName, readableId);
                                             if (!Directory.Exists(deployTempComponentDir))
                                             {
@@ -77,6 +77,7 @@ namespace lanveNix
                                                         {
                                                             Program.logIt("copyFile phonetips fail " + readableId);
                                                             ret = 2;
+                                                            isDeployFilesSuccess = false;
                                                             break; 
                                                         }
                                                     }
@@ -103,11 +104,15 @@ namespace lanveNix
                                         {
                                             Program.logIt(String.Format("{0} size is not correct server = {1} local={2}", file_loc, size, size_downloaded));
                                             ret = 2; 
+                                            isDeployFilesSuccess = false;
 
                                         }
                                     }
                                     else
+                                    {
                                         ret = 2; 
+                                        isDeployFilesSuccess = false;
+                                    }
                                 }
                                 else
                                 {
@@ -134,6 +139,7 @@ namespace lanveNix
                                             else
                                             {
                                                 Program.logIt(String.Format("{0} size is not correct server = {1} local={2}", featureName, size, size_downloaded));
+                                                isDeployFilesSuccess = false;
 
                                             }
                                         }
