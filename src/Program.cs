@@ -147,15 +147,17 @@ namespace lanveNix
                     if (File.Exists(backup_filename))
                     {
                         logIt("There is golden json in backup folder, need to merge it first");
-                        GetmergeJson(backup_filename, golden_filename, merge_filename);
-                        FileHandle.renameFile(merge_filename, golden_filename);
+                        if (GetmergeJson(backup_filename, golden_filename, merge_filename) == 0)
+                        {
+                            FileHandle.renameFile(merge_filename, golden_filename);
+                        }
                     }
                     logIt("generate deployment json");
                     ret = generateDeployJson(scanPath, deploy_filename);
                     if (ret == 0)
                     {
                         logIt("merge deployment json and golden json");
-                        GetmergeJson(deploy_filename, golden_filename, outputPath);
+                        ret = GetmergeJson(deploy_filename, golden_filename, outputPath);
                     }
                 }
                 else  // for whole new installation
@@ -416,6 +418,7 @@ namespace lanveNix
                 else
                 {
                     logIt("forceMergeGoldenJson: upload golden json to dc fail ");
+                    retvalue = retvalue1;
                     FileHandle.renameFile(upload_filename, backup_filename);
                 }
             }
@@ -613,7 +616,15 @@ namespace lanveNix
 
             string json_obj = Create_Client_Json(companyid, solutionid, productid);
 
-            string post_response = HttpHandler.WebRequestStartPostFile(url, json_obj);
+            string post_response = null;
+            try
+            {
+                post_response = HttpHandler.WebRequestStartPostFile(url, json_obj);
+            }
+            catch (Exception ex)
+            {
+                logIt("download: post to the update web service fail " + ex.ToString());
+            }
 
             // Download
             if (!String.IsNullOrEmpty(post_response))
@@ -840,6 +851,7 @@ namespace lanveNix
             catch (Exception e)
             {
                 e = new Exception();
+                ret = false;
             }
 
             logIt("startdownload --");
