@@ -152,6 +152,7 @@ namespace lanveNix
         {
             Program.logIt("XCopyProject ++");
             getSkipList();
+            bCopy = true;
             XCopyDirectory(originalDirectory, newDirectory);
             Program.logIt(string.Format("XCopyProject total {0} files", copyCount));
             Program.logIt(string.Format("XCopyProject -- ret = {0}", bCopy));
@@ -497,6 +498,7 @@ namespace lanveNix
                     unzipProcess.WaitForExit();
 
                     exitCode = unzipProcess.ExitCode;
+                    unzipProcess.Dispose();
                 }else
                 {
                     Program.logIt("missing 7z.exe");
