@@ -120,6 +120,35 @@ namespace lanveNix.Tests
             return source;
         }
 
+        private static int freePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        // runs initialGolden against an update web service that answers ANSWER once
+        private int initialGoldenWith(JObject answer)
+        {
+            string url = String.Format("http://127.0.0.1:{0}/", freePort());
+            File.WriteAllText(apstHome + "config.ini", "[config]\nwebserviceserver=" + url + "\ncompanyid=1\nsolutionid=1\nproductid=1\n");
+            using (HttpListener listener = new HttpListener())
+            {
+                listener.Prefixes.Add(url);
+                listener.Start();
+                listener.BeginGetContext(result =>
+                {
+                    HttpListenerContext context = listener.EndGetContext(result);
+                    byte[] body = System.Text.Encoding.UTF8.GetBytes(answer.ToString());
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }, null);
+                return run("initialGolden");
+            }
+        }
+
         // serves a framework zip (a .dll and lib/readme.txt), a phonedll zip and a phonetips zip holding resource/
         private void startServer()
         {
@@ -143,10 +172,7 @@ namespace lanveNix.Tests
                 }
                 exec("7z", "a -tzip \"" + Path.Combine(zips, zip[0], zip[1] + ".zip") + "\" .", dir);
             }
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = freePort();
             ProcessStartInfo info = new ProcessStartInfo("python3", String.Format("\"{0}\" {1} \"{2}\"", Path.Combine(repoDir, "stubs", "updateserver.py"), port, zips));
             info.UseShellExecute = false;
             server = Process.Start(info);
@@ -273,7 +299,12 @@ namespace lanveNix.Tests
             writePcInfo();
             writeGolden(Path.Combine(bucket, "1.0.0.1.json"), "v.txt", 7);
             Assert.Equal(0, run("forceMerge"));
-            Assert.Equal(7, readGolden(Path.Combine(bucket, pcinfo + ".json"))["v.txt"]);
+            string uploaded = Path.Combine(bucket, pcinfo + ".json");
+            Assert.Equal(7, readGolden(uploaded)["v.txt"]);
+            // a DC that refuses the upload: the PC's golden there is a folder that can't be overwritten
+            File.Delete(uploaded);
+            Directory.CreateDirectory(Path.Combine(uploaded, pcinfo + ".json"));
+            Assert.NotEqual(0, run("forceMerge"));
         }
 
         [Fact]
@@ -315,6 +346,32 @@ namespace lanveNix.Tests
             Assert.Empty(Directory.GetFiles(bucket));
             File.WriteAllText(apstHome + "config.ini", "[config]\ncompanyid=1\nsolutionid=1\nproductid=1\n");
             Assert.Equal(255, run("initialGolden"));
+            Assert.Empty(Directory.GetFiles(bucket));
+            File.WriteAllText(apstHome + "config.ini", String.Format("[config]\nwebserviceserver=http://127.0.0.1:{0}/\ncompanyid=1\nsolutionid=1\nproductid=1\n", freePort()));
+            Assert.Equal(255, run("initialGolden"));
+            Assert.Empty(Directory.GetFiles(bucket));
+        }
+
+        [Fact]
+        public void InitialGolden_DeploysByFileKeyAndFailsOnAnswerItCantFollow()
+        {
+            startServer();
+            string served = Regex.Match(File.ReadAllText(apstHome + "config.ini"), "webserviceserver=(.*)").Groups[1].Value.Trim();
+            JObject answer = JObject.Parse(new WebClient().UploadString(served + "update/", "{\"client\":{}}"));
+            JObject phone = (JObject)answer["phonedll"]["filelist"][0];
+            phone.Remove("readableid");
+            phone["file"] = "apple.zip";
+            Assert.Equal(0, initialGoldenWith(answer));
+            Assert.True(readGolden(Path.Combine(bucket, "1.0.0.1.json")).ContainsKey(apstHome + "phonedll/phone.dat"));
+            File.Delete(Path.Combine(bucket, "1.0.0.1.json"));
+            // the listed file is not the one downloaded
+            phone["file"] = "other.zip";
+            Assert.Equal(255, initialGoldenWith(answer));
+            Assert.Empty(Directory.GetFiles(bucket));
+            // a section that is not an object
+            phone["file"] = "apple.zip";
+            answer["phonetips"] = "x";
+            Assert.Equal(255, initialGoldenWith(answer));
             Assert.Empty(Directory.GetFiles(bucket));
         }
     }
