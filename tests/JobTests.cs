@@ -347,6 +347,7 @@ namespace lanveNix.Tests
             File.WriteAllText(apstHome + "config.ini", "[config]\ncompanyid=1\nsolutionid=1\nproductid=1\n");
             Assert.Equal(255, run("initialGolden"));
             Assert.Empty(Directory.GetFiles(bucket));
+            // an update web service that can't be reached
             File.WriteAllText(apstHome + "config.ini", String.Format("[config]\nwebserviceserver=http://127.0.0.1:{0}/\ncompanyid=1\nsolutionid=1\nproductid=1\n", freePort()));
             Assert.Equal(255, run("initialGolden"));
             Assert.Empty(Directory.GetFiles(bucket));
@@ -358,6 +359,7 @@ namespace lanveNix.Tests
             startServer();
             string served = Regex.Match(File.ReadAllText(apstHome + "config.ini"), "webserviceserver=(.*)").Groups[1].Value.Trim();
             JObject answer = JObject.Parse(new WebClient().UploadString(served + "update/", "{\"client\":{}}"));
+            // the phonedll zip listed by "file" without readableid
             JObject phone = (JObject)answer["phonedll"]["filelist"][0];
             phone.Remove("readableid");
             phone["file"] = "apple.zip";
