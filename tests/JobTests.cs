@@ -129,11 +129,16 @@ namespace lanveNix.Tests
             return port;
         }
 
+        private void writeConfig(string url)
+        {
+            File.WriteAllText(apstHome + "config.ini", "[config]\nwebserviceserver=" + url + "\ncompanyid=1\nsolutionid=1\nproductid=1\n");
+        }
+
         // runs initialGolden against an update web service that answers ANSWER once
         private int initialGoldenWith(JObject answer)
         {
             string url = String.Format("http://127.0.0.1:{0}/", freePort());
-            File.WriteAllText(apstHome + "config.ini", "[config]\nwebserviceserver=" + url + "\ncompanyid=1\nsolutionid=1\nproductid=1\n");
+            writeConfig(url);
             using (HttpListener listener = new HttpListener())
             {
                 listener.Prefixes.Add(url);
@@ -150,7 +155,7 @@ namespace lanveNix.Tests
         }
 
         // serves a framework zip (a .dll and lib/readme.txt), a phonedll zip and a phonetips zip holding resource/
-        private void startServer()
+        private string startServer()
         {
             string zips = Path.Combine(work, "zips");
             string[][] contents = { new[] { "framework", "fw", "core.dll", "lib/readme.txt" }, new[] { "phonedll", "apple", "phone.dat" }, new[] { "phonetips", "tips", "resource/tip1.png" } };
@@ -176,19 +181,21 @@ namespace lanveNix.Tests
             ProcessStartInfo info = new ProcessStartInfo("python3", String.Format("\"{0}\" {1} \"{2}\"", Path.Combine(repoDir, "stubs", "updateserver.py"), port, zips));
             info.UseShellExecute = false;
             server = Process.Start(info);
-            File.WriteAllText(apstHome + "config.ini", String.Format("[config]\nwebserviceserver=http://127.0.0.1:{0}/\ncompanyid=1\nsolutionid=1\nproductid=1\n", port));
+            string url = String.Format("http://127.0.0.1:{0}/", port);
+            writeConfig(url);
             for (int i = 0; i < 100; i++)
             {
                 try
                 {
                     new TcpClient("127.0.0.1", port).Close();
-                    return;
+                    return url;
                 }
                 catch (SocketException)
                 {
                     Thread.Sleep(100);
                 }
             }
+            return url;
         }
 
         private void assertFrameworkGolden(string path)
@@ -348,7 +355,7 @@ namespace lanveNix.Tests
             Assert.Equal(255, run("initialGolden"));
             Assert.Empty(Directory.GetFiles(bucket));
             // an update web service that can't be reached
-            File.WriteAllText(apstHome + "config.ini", String.Format("[config]\nwebserviceserver=http://127.0.0.1:{0}/\ncompanyid=1\nsolutionid=1\nproductid=1\n", freePort()));
+            writeConfig(String.Format("http://127.0.0.1:{0}/", freePort()));
             Assert.Equal(255, run("initialGolden"));
             Assert.Empty(Directory.GetFiles(bucket));
         }
@@ -356,8 +363,7 @@ namespace lanveNix.Tests
         [Fact]
         public void InitialGolden_DeploysByFileKeyAndFailsOnAnswerItCantFollow()
         {
-            startServer();
-            string served = Regex.Match(File.ReadAllText(apstHome + "config.ini"), "webserviceserver=(.*)").Groups[1].Value.Trim();
+            string served = startServer();
             JObject answer = JObject.Parse(new WebClient().UploadString(served + "update/", "{\"client\":{}}"));
             // the phonedll zip listed by "file" without readableid
             JObject phone = (JObject)answer["phonedll"]["filelist"][0];
