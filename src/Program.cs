@@ -111,7 +111,7 @@ namespace lanveNix
             logIt("createGoldenJson++");
             bool bDownload = false;
             string pcinfo = GetPcNameMacAddressFromfile();
-            int ret2 = getGoldenFile(pcinfo);
+            int downloadRet = getGoldenFile(pcinfo);
             string filename = String.Format("{0}.json", pcinfo);
             string JsonDownloadFolder = Path.Combine(rootPath, "JsonDownload");
             string mergeFolder = Path.Combine(rootPath, "mergeJson");
@@ -138,7 +138,7 @@ namespace lanveNix
             string backup_filename = Path.Combine(backupFolder, filename); //backup
             string deploy_filename = Path.Combine(deployFolder, filename);  //deployJson
             string outputPath = Path.Combine(rootPath, filename); //upload
-            if (ret2 == 0)
+            if (downloadRet == 0)
             {
                 logIt("Download golden json successfully from dc server");
                 bDownload = true;
@@ -170,7 +170,7 @@ namespace lanveNix
                     }
                 }
             }
-            else if (ret2 == 1)
+            else if (downloadRet == 1)
             {
                 bDownload = true;
                 logIt("there is no golden json file in dc server");
@@ -193,15 +193,15 @@ namespace lanveNix
                     else
                     {
                         logIt("this is not first installation, we need to download framework to generate new golden json file");
-                        int retvalue12 = preGoldenEnv();
-                        if (retvalue12 == 0)
+                        int envRet = preGoldenEnv();
+                        if (envRet == 0)
                         {
-                            string scanPath2 = Path.Combine(rootPath, "DeployTemp");
-                            ret = generateDeployJson(scanPath2, deploy_filename);
+                            string deployTempPath = Path.Combine(rootPath, "DeployTemp");
+                            ret = generateDeployJson(deployTempPath, deploy_filename);
                             if (ret == 0)
                             {
                                 FileHandle.renameFile(deploy_filename, outputPath);
-                                FileHandle.deleteDirectory(scanPath2);
+                                FileHandle.deleteDirectory(deployTempPath);
                                 string tempPath = Path.Combine(rootPath, "DownloadTemp");
                                 FileHandle.deleteDirectory(tempPath);
                             }
@@ -220,7 +220,7 @@ namespace lanveNix
             }
             else
             {
-                logIt(String.Format("download golden json fail ret={0}", ret2));
+                logIt(String.Format("download golden json fail ret={0}", downloadRet));
                 bDownload = false;
                 ret = generateDeployJson(scanPath, deploy_filename);
                 if(ret==0)
@@ -297,11 +297,11 @@ namespace lanveNix
                 deploy_filename = String.Format("{0}.json", filename);
             }
             string outputPath = Path.Combine(rootPath, deploy_filename);
-            int retvalue12 = preGoldenEnv();
-            if (retvalue12 == 0)
+            int envRet = preGoldenEnv();
+            if (envRet == 0)
             {
-                string scanPath2 = Path.Combine(rootPath, "DeployTemp");
-                ret = generateDeployJson(scanPath2, outputPath);
+                string deployTempPath = Path.Combine(rootPath, "DeployTemp");
+                ret = generateDeployJson(deployTempPath, outputPath);
                 if (ret == 0)
                 {
                     int retvalue = uploadGoldenFile(outputPath);
@@ -309,7 +309,7 @@ namespace lanveNix
                     {
                         logIt("initialGolden: upload initial json file successfully");
                         ret = 0;
-                        FileHandle.deleteDirectory(scanPath2);
+                        FileHandle.deleteDirectory(deployTempPath);
                         string tempPath = Path.Combine(rootPath, "DownloadTemp");
                         FileHandle.deleteDirectory(tempPath);
                     }
@@ -405,8 +405,8 @@ namespace lanveNix
             {
                 logIt("this is not first installation, we need to initial version golden json file");
                 FileHandle.renameFile(deploy_filename, upload_filename);
-                int retvalue1 = uploadGoldenFile(upload_filename);
-                if (retvalue1 == 0)
+                int uploadRet = uploadGoldenFile(upload_filename);
+                if (uploadRet == 0)
                 {
                     logIt("forceMergeGoldenJson: upload golden json to dc successfully ");
                     if (File.Exists(backup_filename))
@@ -418,7 +418,7 @@ namespace lanveNix
                 else
                 {
                     logIt("forceMergeGoldenJson: upload golden json to dc fail ");
-                    retvalue = retvalue1;
+                    retvalue = uploadRet;
                     FileHandle.renameFile(upload_filename, backup_filename);
                 }
             }
@@ -467,7 +467,7 @@ namespace lanveNix
         {
             string macAddress = string.Empty;
             string PcName = string.Empty;
-            string strenvcheck = string.Empty;
+            string pcinfo = string.Empty;
             logIt("Get PC Local PcName and MacAddress ++");
             try
             {
@@ -488,15 +488,15 @@ namespace lanveNix
                     macAddress = iniconfig.GetString("pcinfo", "macaddr", "");
                     PcName = iniconfig.GetString("pcinfo", "pcname", "");
                 }
-                strenvcheck = String.Format("{0}_{1}", PcName, macAddress);
+                pcinfo = String.Format("{0}_{1}", PcName, macAddress);
             }
             catch (Exception ex)
             {
                 logIt(@"Get GetPcNameMacAddressFromfile exception " + ex.ToString());
             }
 
-            logIt(@"Get PC Local PcName and MacAddress is: " + strenvcheck);
-            return strenvcheck;
+            logIt(@"Get PC Local PcName and MacAddress is: " + pcinfo);
+            return pcinfo;
         }
         private static int getGoldenFile(string pcinfo)
         {
@@ -505,25 +505,25 @@ namespace lanveNix
             if (!string.IsNullOrEmpty(pcinfo))
             {
                 string filename = String.Format("{0}.json", pcinfo);
-                string dcexecuble = Path.Combine(Environment.GetEnvironmentVariable("APSTHOME"), "fdAccessDMCFiles.exe");
+                string dcExecutable = Path.Combine(Environment.GetEnvironmentVariable("APSTHOME"), "fdAccessDMCFiles.exe");
                 string savedEnvCheckListFolder = Path.Combine(rootPath, "JsonDownload");
                 if (!Directory.Exists(savedEnvCheckListFolder))
                 {
                     Directory.CreateDirectory(savedEnvCheckListFolder);
                 }
-                string str = String.Format(@"-command=download -file={0} -path={1} -dmcfilesbucket={2}", filename, savedEnvCheckListFolder, @"savedEnvCheckListFiles.files");
-                int ret1 = runexe(dcexecuble, str);
-                if (ret1 == 0)
+                string para = String.Format(@"-command=download -file={0} -path={1} -dmcfilesbucket={2}", filename, savedEnvCheckListFolder, @"savedEnvCheckListFiles.files");
+                int exitCode = runexe(dcExecutable, para);
+                if (exitCode == 0)
                 {
                     ret = 0;
                 }
-                else if (ret1 == 11)
+                else if (exitCode == 11)
                 {
                     ret = 1;  // this value mean that there is no golden file in dc
                 }
                 else
                 {
-                    ret = ret1;
+                    ret = exitCode;
                 }
             }
             logIt(String.Format("getGoldenFile -- {0} ret={1}", pcinfo, ret));
@@ -532,16 +532,16 @@ namespace lanveNix
         private static int uploadGoldenFile(string filePath)
         {
             int ret = -1;
-            string dcexecuble = Path.Combine(Environment.GetEnvironmentVariable("APSTHOME"), "fdAccessDMCFiles.exe");
-            string str = String.Format(@"-command=upload -overwrite=true -file={0} -path={1} -dmcfilesbucket={2} ", Path.GetFileName(filePath), Path.GetDirectoryName(filePath), @"savedEnvCheckListFiles.files");
-            int ret1 = runexe(dcexecuble, str);
-            if (ret1 == 0)
+            string dcExecutable = Path.Combine(Environment.GetEnvironmentVariable("APSTHOME"), "fdAccessDMCFiles.exe");
+            string para = String.Format(@"-command=upload -overwrite=true -file={0} -path={1} -dmcfilesbucket={2} ", Path.GetFileName(filePath), Path.GetDirectoryName(filePath), @"savedEnvCheckListFiles.files");
+            int exitCode = runexe(dcExecutable, para);
+            if (exitCode == 0)
             {
                 ret = 0;
             }
             else
             {
-                ret = ret1;
+                ret = exitCode;
             }
             return ret;
 
@@ -551,9 +551,8 @@ namespace lanveNix
             int ret = -1;
             try
             {
-                string str = Path.Combine(Environment.GetEnvironmentVariable("APSTHOME"), "twReport.exe");
-                string str1 = String.Format(@"-getmac");
-                ret = runexe(str, str1);
+                string twReport = Path.Combine(Environment.GetEnvironmentVariable("APSTHOME"), "twReport.exe");
+                ret = runexe(twReport, "-getmac");
             }
             catch (Exception)
             {
@@ -742,15 +741,15 @@ namespace lanveNix
             logIt(String.Format("GetmergeJson -- ret={0}", ret));
             return ret;
         }
-        private static string Create_Client_Json(string comany_Id, string solution_Id, string product_Id)
+        private static string Create_Client_Json(string company_Id, string solution_Id, string product_Id)
         {
             string ret = string.Empty;
             try
             {
-                JObject obj_1 = new JObject(
+                JObject clientJson = new JObject(
                     new JProperty("client",
                                      new JObject(
-                                         new JProperty("company", comany_Id), new JProperty("solutionid", solution_Id), new JProperty("productid", product_Id))),
+                                         new JProperty("company", company_Id), new JProperty("solutionid", solution_Id), new JProperty("productid", product_Id))),
                     new JProperty("sync",
                         new JObject(
                             new JProperty("status", new JObject(
@@ -761,7 +760,7 @@ namespace lanveNix
                             )))),
                     new JProperty("protocol", "2.0")
                     );
-                ret = obj_1.ToString();
+                ret = clientJson.ToString();
             }
             catch (Exception)
             {
