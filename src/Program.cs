@@ -640,14 +640,14 @@ namespace lanveNix
         private static bool deploy()
         {
             bool ret = false;
-            string deployFile = Path.Combine(rootPath, "DeployTemp");
+            string deployTempDir = Path.Combine(rootPath, "DeployTemp");
             string tempPath = Path.Combine(rootPath, "DownloadTemp");
             string jsonFilePath = Path.Combine(rootPath, "DownloadTemp", "serverSyncStatus.json");
-            if (!Directory.Exists(deployFile))
+            if (!Directory.Exists(deployTempDir))
             {
-                Directory.CreateDirectory(deployFile);
+                Directory.CreateDirectory(deployTempDir);
             }
-            ret = deployHandle.unzipFiles(jsonFilePath, tempPath, deployFile); 
+            ret = deployHandle.unzipFiles(jsonFilePath, tempPath, deployTempDir); 
             return ret;
         }
         public static JObject readJSON(string path)
@@ -669,12 +669,12 @@ namespace lanveNix
                 {
                     if (jo["golden"] != null && ((JArray)jo["golden"]).Count > 0)
                     {
-                        string json1 = Newtonsoft.Json.JsonConvert.SerializeObject(jo, Newtonsoft.Json.Formatting.Indented);
-                        StreamWriter sw1 = new StreamWriter(savePath);
-                        logIt(String.Format("generateDeployJson: {0}", json1));
-                        sw1.WriteLine(json1);
-                        sw1.Flush();
-                        sw1.Close();
+                        string json = Newtonsoft.Json.JsonConvert.SerializeObject(jo, Newtonsoft.Json.Formatting.Indented);
+                        StreamWriter sw = new StreamWriter(savePath);
+                        logIt(String.Format("generateDeployJson: {0}", json));
+                        sw.WriteLine(json);
+                        sw.Flush();
+                        sw.Close();
                         ret = 0;
                     }
                 }
@@ -693,44 +693,44 @@ namespace lanveNix
             try
             {
 
-                JObject jo = readJSON(newjson);
-                JObject jo1 = readJSON(oldjson);
-                JArray jarray = (JArray)jo["golden"];
-                JArray jarray1 = (JArray)jo1["golden"];
+                JObject newObject = readJSON(newjson);
+                JObject oldObject = readJSON(oldjson);
+                JArray newGolden = (JArray)newObject["golden"];
+                JArray oldGolden = (JArray)oldObject["golden"];
                 JArray newAdd = new JArray();
-                foreach (JObject j in jarray)
+                foreach (JObject newFile in newGolden)
                 {
                     bool bExist = false;
-                    foreach (JObject j1 in jarray1)
+                    foreach (JObject oldFile in oldGolden)
                     {
-                        if (j1["file"].Equals(j["file"]))
+                        if (oldFile["file"].Equals(newFile["file"]))
                         {
-                            j1["file"] = j["file"];
-                            j1["size"] = j["size"];
-                            j1["version"] = j["version"];
-                            j1["md5"] = j["md5"];
+                            oldFile["file"] = newFile["file"];
+                            oldFile["size"] = newFile["size"];
+                            oldFile["version"] = newFile["version"];
+                            oldFile["md5"] = newFile["md5"];
                             bExist = true;
                             break;
                         }
                     }
                     if (!bExist)
                     {
-                        newAdd.Add(j);
+                        newAdd.Add(newFile);
                     }
                 }
-                foreach (JObject j in newAdd)
+                foreach (JObject newFile in newAdd)
                 {
-                    jarray1.Add(j);
+                    oldGolden.Add(newFile);
                 }
                 //完整的JSON字符串
                 JObject AllData = new JObject(
-                    new JProperty("golden", jarray1));
-                string json1 = Newtonsoft.Json.JsonConvert.SerializeObject(AllData, Newtonsoft.Json.Formatting.Indented);
-                logIt(String.Format("GetmergeJson : {0}", json1));
-                StreamWriter sw1 = new StreamWriter(savePath);
-                sw1.WriteLine(json1);
-                sw1.Flush();
-                sw1.Close();
+                    new JProperty("golden", oldGolden));
+                string json = Newtonsoft.Json.JsonConvert.SerializeObject(AllData, Newtonsoft.Json.Formatting.Indented);
+                logIt(String.Format("GetmergeJson : {0}", json));
+                StreamWriter sw = new StreamWriter(savePath);
+                sw.WriteLine(json);
+                sw.Flush();
+                sw.Close();
                 ret = 0;
 
             }
@@ -790,9 +790,8 @@ namespace lanveNix
                         Directory.CreateDirectory(downloadFolder);
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    e = new Exception();
                 }
                 using (StreamWriter sw = new StreamWriter(Path.Combine(downloadFolder, "serverSyncStatus.json")))
                 {
@@ -847,9 +846,8 @@ namespace lanveNix
                 }               
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                e = new Exception();
                 ret = false;
             }
 
