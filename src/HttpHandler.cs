@@ -74,7 +74,6 @@ namespace lanveNix
                     return 2;
 
             FileStream  lFileStream = null;
-            string      mUrl = Direct_Download_Address;
 
             try
             {
@@ -100,12 +99,12 @@ namespace lanveNix
 
                 Program.logIt(String.Format("Downloading {0} from HTTP, size={1}", Direct_Download_Address, mFileSize));
        
-                if (mUrl.ToLower().StartsWith("https"))
+                if (Direct_Download_Address.ToLower().StartsWith("https"))
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.SystemDefault;
                 }
               
-                HttpWebRequest request = WebRequest.Create(mUrl) as HttpWebRequest;
+                HttpWebRequest request = WebRequest.Create(Direct_Download_Address) as HttpWebRequest;
                 request.Timeout = 600000;       //10 minutes timeout
                 request.Method = "GET";
 
@@ -127,23 +126,23 @@ namespace lanveNix
                     lFileStream = new FileStream(tmpFile, FileMode.Create);
                 }
 
-                Stream mStream = null;
+                Stream responseStream = null;
                 if(mSizeRead < mFileSize)
                 {
-                    mStream = request.GetResponse().GetResponseStream();
+                    responseStream = request.GetResponse().GetResponseStream();
 
                     int BufferSize = 2048;
                     byte[] bs = new byte[BufferSize];
 
-                    int size_read = mStream.Read(bs, 0, BufferSize);
+                    int size_read = responseStream.Read(bs, 0, BufferSize);
                     mSizeRead += size_read;
                     while (size_read > 0)
                     {
                         lFileStream.Write(bs, 0, size_read);
-                        size_read = mStream.Read(bs, 0, BufferSize);
+                        size_read = responseStream.Read(bs, 0, BufferSize);
                         mSizeRead += size_read;
                     }
-                    mStream.Close();
+                    responseStream.Close();
                 }
                 lFileStream.Flush();
                 lFileStream.Close();
@@ -162,7 +161,7 @@ namespace lanveNix
                     File.Delete(local_FileName);
                     File.Move(tmpFile, local_FileName);
                 }
-                catch (Exception ex1)
+                catch (Exception)
                 {
                     bmoveok = false;
                 }
@@ -182,7 +181,7 @@ namespace lanveNix
                 {
                     File.Delete(local_FileName + ".tmp");
                 }
-                catch (Exception ex1)
+                catch (Exception)
                 {
                 }
 
@@ -202,7 +201,7 @@ namespace lanveNix
                 {
                     File.Delete(local_FileName + ".tmp");
                 }
-                catch (Exception ex1)
+                catch (Exception)
                 {
                 }
                 Program.logIt(ex.ToString());
