@@ -17,9 +17,9 @@ namespace lanveNix
                 try
                 {
                     string content = File.ReadAllText(syncStatusJson);
-                    JObject o = (JObject)JsonConvert.DeserializeObject(content);
+                    JObject syncStatus = (JObject)JsonConvert.DeserializeObject(content);
 
-                    foreach (JProperty feature in o.Children())
+                    foreach (JProperty feature in syncStatus.Children())
                     {
                         String featureName = feature.Name;
                         if (featureName.Equals("settings")) //skip download setting
@@ -28,8 +28,8 @@ namespace lanveNix
                         JObject featureObj = feature.Value as JObject;
                         if (featureObj != null)
                         {
-                            JArray downloadObj = featureObj["filelist"] as JArray;
-                            foreach (JObject file in downloadObj)
+                            JArray fileList = featureObj["filelist"] as JArray;
+                            foreach (JObject file in fileList)
                             {
                                 string fileName = string.Empty;
                                 if (file["file"] != null)
@@ -118,10 +118,10 @@ namespace lanveNix
                                 {
                                     if (String.Compare(featureName, "framework", true) == 0)
                                     {
-                                        String urlvr = (string)file["url"];
-                                        if (!string.IsNullOrEmpty(urlvr))
+                                        String frameworkUrl = (string)file["url"];
+                                        if (!string.IsNullOrEmpty(frameworkUrl))
                                         {
-                                            fileName = Path.GetFileName(urlvr);
+                                            fileName = Path.GetFileName(frameworkUrl);
                                             long size = (file["size"] != null) ? (long)file["size"] : 0;
                                             String file_loc = Path.Combine(downloadDir, featureName, fileName);
                                             long size_downloaded = new FileInfo(file_loc).Length;
