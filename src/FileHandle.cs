@@ -162,12 +162,12 @@ namespace lanveNix
 
 
         // Get the directory and file's count
-        public static void CountFiles(string origianDir)
+        public static void CountFiles(string originalDir)
         {
             Program.logIt("CountFiles ++ ");
             try
             {              
-               DirFiles(origianDir);
+               DirFiles(originalDir);
                Program.logIt(string.Format("After unzip there is total {0} files\n", fileCount));
             }
             catch(Exception e)
@@ -228,15 +228,15 @@ namespace lanveNix
 
 
 
-        public static void scanFiles(string origianDir)
+        public static void scanFiles(string originalDir)
         {
             Program.logIt("scanFiles ++ ");
             try
             {             
-                rootDir = origianDir;
+                rootDir = originalDir;
 
                 
-                listFiles(origianDir);
+                listFiles(originalDir);
 
                 string statusFile = Path.Combine(Environment.GetEnvironmentVariable("APSTHOME"),@"ClientStatus.json");
                 FileInfo fi = new FileInfo(statusFile);

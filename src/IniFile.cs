@@ -16,18 +16,18 @@ namespace lanveNix
         {
             path = INIPath;
         }
-        public string GetString(string Session, string key, string def)
+        public string GetString(string section, string key, string def)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             StringBuilder strBuilder = new StringBuilder(2048);
-            GetPrivateProfileString(Session, key, def, strBuilder, 2048, path);
+            GetPrivateProfileString(section, key, def, strBuilder, 2048, path);
             return strBuilder.ToString();
         }
-        public void WriteString(string Session, string key, string val)
+        public void WriteString(string section, string key, string val)
         {
             try
             {
-                WritePrivateProfileString(Session, key, val, path);
+                WritePrivateProfileString(section, key, val, path);
             }
             catch (Exception ex)
             {
