@@ -47,12 +47,12 @@ namespace lanveNix
 
             }
         }
-        private static string getVersionAndTime(string str)
+        private static string getVersionAndTime(string message)
         {
             string logstr = string.Empty;
             string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
             DateTime ShowTime = DateTime.Now; 
-            logstr = String.Format("{0} on {1} version is: {2}", str, ShowTime.ToString("yyyy/MM/dd  HH:mm:ss"), version);
+            logstr = String.Format("{0} on {1} version is: {2}", message, ShowTime.ToString("yyyy/MM/dd  HH:mm:ss"), version);
             return logstr;
         }
         static int Main(string[] args)
@@ -811,9 +811,9 @@ namespace lanveNix
                         if (fileList != null && fileList.Count > 0)
                         {
 
-                            foreach (JToken chd in fileList)
+                            foreach (JToken fileToken in fileList)
                             {
-                                FileList fl = Newtonsoft.Json.JsonConvert.DeserializeObject<FileList>(chd.ToString());
+                                FileList fileEntry = Newtonsoft.Json.JsonConvert.DeserializeObject<FileList>(fileToken.ToString());
                                 // Starting Download the item.
                                 string path = Path.Combine(downloadFolder, type_item.Name);
                                 if (!isInsideFolder(downloadFolder, path))
@@ -826,19 +826,19 @@ namespace lanveNix
                                 {
                                     Directory.CreateDirectory(path);
                                 }
-                                string fileName = Path.Combine(path, Path.GetFileName(fl.url));
+                                string fileName = Path.Combine(path, Path.GetFileName(fileEntry.url));
                                 if (!isInsideFolder(path, fileName))
                                 {
                                     ret = false;
-                                    logIt("download_all, invalid file name in url: " + fl.url);
+                                    logIt("download_all, invalid file name in url: " + fileEntry.url);
                                     continue;
                                 }
-                                logIt("download_all, Starting download the file within : , readableid : " + fl.readableid + @", checksum " + fl.checksum + @", url " + fl.url + @", size " + fl.size);
-                                int downloadret = HttpHandler.downloadFromHTTP(fl.url, fileName, fl.size, fl.checksum);
+                                logIt("download_all, Starting download the file within : , readableid : " + fileEntry.readableid + @", checksum " + fileEntry.checksum + @", url " + fileEntry.url + @", size " + fileEntry.size);
+                                int downloadret = HttpHandler.downloadFromHTTP(fileEntry.url, fileName, fileEntry.size, fileEntry.checksum);
                                 if (downloadret != 0)
                                 {
                                     ret = false;
-                                    logIt("download fail: " + fl.url);
+                                    logIt("download fail: " + fileEntry.url);
                                 }
                             }
                         }
